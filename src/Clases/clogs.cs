@@ -145,6 +145,7 @@ namespace Clases
                 // The stream is opened for each entry and closed after it, so other processes can
                 // append between entries.
                 CreateorOpenLog();
+                RenewLog();
 
                 string time, date, fullmsg;
                 byte[] fullmsginfo;

@@ -14,7 +14,7 @@ namespace runhide
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 
-			Clogs datalogs = new Clogs(Path.GetPathRoot(Environment.SystemDirectory) + "logs\\" + "GLOBAL_DWP_SCR_W1x_ALL_PHY_MEJ_RUN_PS_WITHOUT_WINDOWS.log");
+			Clogs datalogs = new Clogs(Environment.ExpandEnvironmentVariables("%SystemDrive%\\") + "logs\\" + "GLOBAL_DWP_SCR_W1x_ALL_PHY_MEJ_RUN_PS_WITHOUT_WINDOWS.log");
 
 			try
 			{
