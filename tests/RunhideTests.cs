@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text.RegularExpressions;
 using Clases;
 using Xunit;
 
@@ -9,7 +8,9 @@ public class RunhideTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-    const string Entry = @"<!\[LOG\[{0}\]LOG\]!><time=""\d\d:\d\d:\d\d\.\d{{3}}\+0"" date=""\d\d-\d\d-\d{{4}}"" component=""{1}"" context="""" type=""{2}"" thread="""" file="""">\r\n";
+    // The pattern of one log entry holding content (itself a pattern), of the given type and component.
+    static string Entry(string content, int type, string component = "") =>
+        @"<!\[LOG\[" + content + @"\]LOG\]!><time=""\d\d:\d\d:\d\d\.\d{3}\+0"" date=""\d\d-\d\d-\d{4}"" component=""" + component + @""" context="""" type=""" + type + @""" thread="""" file="""">\r\n";
 
     static string Tmp()
     {
@@ -41,7 +42,7 @@ public class RunhideTests
         string log = Run(dir, Path.Combine(Root, "stubs"), script);
 
         Assert.Equal("ran", File.ReadAllText(made).Trim());
-        Assert.Matches("^" + string.Format(Entry, "Run: job.ps1", "", 1) + string.Format(Entry, "Return code: 3 Script: job.ps1", "", 1) + "$", log);
+        Assert.Matches("^" + Entry("Run: job.ps1", 1) + Entry("Return code: 3 Script: job.ps1", 1) + "$", log);
     }
 
     [Fact]
@@ -50,9 +51,9 @@ public class RunhideTests
         string dir = Tmp(), script = Path.Combine(dir, "job.ps1");
         File.WriteAllText(script, "exit 0\n");
 
-        Assert.Matches("^" + string.Format(Entry, "err: .+", "", 3) + "$", Run(Tmp(), Path.Combine(Root, "stubs")));
+        Assert.Matches("^" + Entry("err: .+", 3) + "$", Run(Tmp(), Path.Combine(Root, "stubs")));
         Assert.Null(Run(dir, Path.Combine(Root, "stubs"), Path.Combine(dir, "missing.ps1")));
-        Assert.Matches("^" + string.Format(Entry, "Run: job.ps1", "", 1) + string.Format(Entry, "err: .+", "", 3) + "$", Run(dir, dir, script));
+        Assert.Matches("^" + Entry("Run: job.ps1", 1) + Entry("err: .+", 3) + "$", Run(dir, dir, script));
     }
 
     [Fact]
@@ -62,15 +63,15 @@ public class RunhideTests
         var logs = new Clogs(log) { MaxLogSizeMB = 1 };
 
         logs.WriteLog("first", Clogs.LogType.Informational, "comp");
-        Assert.Matches("^" + string.Format(Entry, "first", "comp", 1) + "$", File.ReadAllText(log));
+        Assert.Matches("^" + Entry("first", 1, "comp") + "$", File.ReadAllText(log));
         logs.WriteLog("second", Clogs.LogType.Warning);
-        Assert.Matches("^" + string.Format(Entry, "first", "comp", 1) + string.Format(Entry, "second", "", 2) + "$", File.ReadAllText(log));
+        Assert.Matches("^" + Entry("first", 1, "comp") + Entry("second", 2) + "$", File.ReadAllText(log));
 
         File.WriteAllText(old, "older");
         logs.WriteLog(new string('x', 1024 * 1024), Clogs.LogType.Error);
         logs.WriteLog("after", Clogs.LogType.Informational);
 
-        Assert.Matches("^" + string.Format(Entry, "after", "", 1) + "$", File.ReadAllText(log));
-        Assert.Matches("^" + string.Format(Entry, "first", "comp", 1) + string.Format(Entry, "second", "", 2) + string.Format(Entry, "x{1048576}", "", 3) + "$", File.ReadAllText(old));
+        Assert.Matches("^" + Entry("after", 1) + "$", File.ReadAllText(log));
+        Assert.Matches("^" + Entry("first", 1, "comp") + Entry("second", 2) + Entry("x{1048576}", 3) + "$", File.ReadAllText(old));
     }
 }
