@@ -136,11 +136,11 @@ namespace Clases
 
         public void WriteLog(string content, LogType logtype, string component = "", string context = "", string thread = "", string file = "")
         {
+            // The Global\ name makes the mutex visible across all sessions, so separate
+            // processes writing to the shared log take turns.
+            Mutex appmut = new Mutex(false, "Global\\RunHideMutex");
             try
             {
-                // The Global\ name makes the mutex visible across all sessions, so separate
-                // processes writing to the shared log take turns.
-                Mutex appmut = new Mutex(false, "Global\\RunHideMutex");
                 appmut.WaitOne();
                 // The stream is opened for each entry and closed after it, so other processes can
                 // append between entries.
@@ -159,13 +159,19 @@ namespace Clases
                 fullmsginfo = Encoding.UTF8.GetBytes(fullmsg);
                 sw.Write(fullmsginfo, 0, fullmsginfo.Length);
                 sw.Flush();
-                sw.Close(); 
-                appmut.ReleaseMutex();
-
             }
             catch (Exception ex)
             {
                 throw new Exception(ex.Message.ToString());
+            }
+            finally
+            {
+                if (sw != null)
+                {
+                    sw.Close();
+                }
+                appmut.ReleaseMutex();
+                appmut.Dispose();
             }
         }
     }
