@@ -150,12 +150,12 @@ namespace Clases
                 string time, date, fullmsg;
                 byte[] fullmsginfo;
 
-                time = DateTime.Now.ToUniversalTime().ToString("MM-dd-yyyy");
-                date = DateTime.Now.ToUniversalTime().ToString("HH:mm:ss.fff+0");
+                date = DateTime.Now.ToUniversalTime().ToString("MM-dd-yyyy");
+                time = DateTime.Now.ToUniversalTime().ToString("HH:mm:ss.fff+0");
 
                 // The type attribute holds the numeric LogType, for example Error is written as
                 // type="3".
-                fullmsg = string.Format("<![LOG[{0}]LOG]!><time=\"{1}\" date=\"{2}\" component=\"{3}\" context=\"{4}\" type=\"{5}\" thread=\"{6}\" file=\"{7}\">\r\n", content, date, time, component, context, (ushort)logtype, thread, file);
+                fullmsg = string.Format("<![LOG[{0}]LOG]!><time=\"{1}\" date=\"{2}\" component=\"{3}\" context=\"{4}\" type=\"{5}\" thread=\"{6}\" file=\"{7}\">\r\n", content, time, date, component, context, (ushort)logtype, thread, file);
                 fullmsginfo = Encoding.UTF8.GetBytes(fullmsg);
                 sw.Write(fullmsginfo, 0, fullmsginfo.Length);
                 sw.Flush();
