@@ -38,7 +38,7 @@ namespace Clases
             }
             catch (Exception ex)
             {
-                throw new Exception(ex.Message.ToString());
+                throw new Exception(ex.Message);
             }
             if (!Directory.Exists(logFolder))
             {
@@ -48,7 +48,7 @@ namespace Clases
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception(ex.Message.ToString());
+                    throw new Exception(ex.Message);
                 }
             }
             if (File.Exists(LogPath))
@@ -62,7 +62,7 @@ namespace Clases
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception(ex.Message.ToString());
+                    throw new Exception(ex.Message);
                 }
 
             }
@@ -74,7 +74,7 @@ namespace Clases
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception(ex.Message.ToString());
+                    throw new Exception(ex.Message);
                 }
             }
             
@@ -100,7 +100,7 @@ namespace Clases
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception(ex.Message.ToString());
+                    throw new Exception(ex.Message);
                 }
             }
         }
@@ -128,7 +128,7 @@ namespace Clases
                 }
                 catch(Exception ex)
                 {
-                    throw new Exception(ex.Message.ToString());
+                    throw new Exception(ex.Message);
                 }
                 
             }
@@ -162,7 +162,7 @@ namespace Clases
             }
             catch (Exception ex)
             {
-                throw new Exception(ex.Message.ToString());
+                throw new Exception(ex.Message);
             }
             finally
             {
