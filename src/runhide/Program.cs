@@ -20,7 +20,7 @@ namespace runhide
 			{
 				// SysNative makes a 32-bit process on 64-bit Windows start the 64-bit PowerShell
 				// host rather than the redirected 32-bit one.
-				String powerShellPath = @Environment.ExpandEnvironmentVariables("%windir%\\SysNative\\WindowsPowerShell\\v1.0\\powershell.exe");
+				String powerShellPath = Environment.ExpandEnvironmentVariables("%windir%\\SysNative\\WindowsPowerShell\\v1.0\\powershell.exe");
 				// Index 0 is this executable, so the script path is the first real argument; with
 				// no argument this throws and the outer catch logs it.
 				String scriptFilePath = Environment.GetCommandLineArgs()[1];
