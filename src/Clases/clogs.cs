@@ -148,7 +148,7 @@ namespace Clases
                 RenewLog();
 
                 string time, date, fullmsg;
-                byte[] fullmsginfo;
+                byte[] fullmsgbytes;
 
                 date = DateTime.Now.ToUniversalTime().ToString("MM-dd-yyyy");
                 time = DateTime.Now.ToUniversalTime().ToString("HH:mm:ss.fff+0");
@@ -156,8 +156,8 @@ namespace Clases
                 // The type attribute holds the numeric LogType, for example Error is written as
                 // type="3".
                 fullmsg = string.Format("<![LOG[{0}]LOG]!><time=\"{1}\" date=\"{2}\" component=\"{3}\" context=\"{4}\" type=\"{5}\" thread=\"{6}\" file=\"{7}\">\r\n", content, time, date, component, context, (ushort)logtype, thread, file);
-                fullmsginfo = Encoding.UTF8.GetBytes(fullmsg);
-                sw.Write(fullmsginfo, 0, fullmsginfo.Length);
+                fullmsgbytes = Encoding.UTF8.GetBytes(fullmsg);
+                sw.Write(fullmsgbytes, 0, fullmsgbytes.Length);
                 sw.Flush();
             }
             catch (Exception ex)
